@@ -1,0 +1,22 @@
+using System.Windows;
+
+namespace SybeVo.Helper
+{
+    public class PictureHelper
+    {
+        public static Size GetResize(int pixelWidth, int pixelHeight, int targetWidth, int targetHeight)
+        {
+            if (pixelWidth > pixelHeight)
+            {
+                var mag = (double)pixelWidth / (double)targetWidth;
+                return new Size(pixelWidth / mag, pixelHeight / mag);
+            }
+            else
+            {
+                var mag = (double)pixelHeight / (double)targetHeight;
+                return new Size(pixelWidth / mag, pixelHeight / mag);
+            }
+        }
+    }
+
+}
