@@ -187,7 +187,7 @@ namespace MilServer
                             }
                             string receiveMessage = sr.ReadLine();
 
-                            if (transferItems.Count() < 1)
+                            if (this.Dispatcher.Invoke(() => transferItems.Count()) < 1)
                             {
                                 sw.WriteLine("");
                                 sw.Flush();
@@ -196,7 +196,7 @@ namespace MilServer
                             }
                             if (currentItem == null)
                             {
-                                currentItem = Next();
+                                currentItem = this.Dispatcher.Invoke(() => Next());
                                 if (currentItem == null)
                                 {
                                     sw.WriteLine("");

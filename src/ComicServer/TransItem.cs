@@ -65,7 +65,7 @@ namespace MilServer
         {
             if (DirectCopy)
             {
-                imageStream = File.Open(DirectCopyFilename, FileMode.Open);
+                imageStream = File.OpenRead(DirectCopyFilename);
                 return imageStream;
             }
             if (!IsThumbnail)

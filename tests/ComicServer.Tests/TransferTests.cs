@@ -34,7 +34,10 @@ namespace MilServer.Tests
             var item = Assert.Single(contents.TransferItems);
             Assert.Equal(Path.Combine("Contents", "book", "book.pdf"), item.Filename);
             var sent = new MemoryStream();
-            item.GetDataStream().CopyTo(sent);
+            using (File.OpenRead(path))
+            {
+                item.GetDataStream().CopyTo(sent);
+            }
             item.Dispose();
             Assert.Equal(bytes, sent.ToArray());
 
