@@ -147,7 +147,6 @@ namespace MilServer
         {
             Clear();
             var contentsDir = Path.Combine(ContentsDir, ContentName);
-            var thumbnailDir = Path.Combine(contentsDir, ThumbnailDir);
 
             var item = new TransItem()
             {

@@ -210,7 +210,6 @@ namespace MilServer
                             {
                                 currentStream = currentItem.GetDataStream();
                                 var filenameUTF8 = System.Uri.EscapeDataString(currentItem.Filename + "?" + currentStream.Length.ToString());
-                                var sendMessage = System.Text.Encoding.UTF8.GetBytes(filenameUTF8);
                                 sw.WriteLine(filenameUTF8);
                                 sw.Flush();
                             }
@@ -276,8 +275,7 @@ namespace MilServer
             var mb = totalBytes / 1024 / 1024;
             if (mb > 0)
             {
-                var mbsec = ((double)mb / sw.Elapsed.TotalSeconds);
-                MBsec = mbsec;
+                MBsec = mb / sw.Elapsed.TotalSeconds;
             }
         }
         private void ShowMessage(string message)

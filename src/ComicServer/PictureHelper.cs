@@ -8,12 +8,12 @@ namespace SybeVo.Helper
         {
             if (pixelWidth > pixelHeight)
             {
-                var mag = (double)pixelWidth / (double)targetWidth;
+                var mag = (double)pixelWidth / targetWidth;
                 return new Size(pixelWidth / mag, pixelHeight / mag);
             }
             else
             {
-                var mag = (double)pixelHeight / (double)targetHeight;
+                var mag = (double)pixelHeight / targetHeight;
                 return new Size(pixelWidth / mag, pixelHeight / mag);
             }
         }

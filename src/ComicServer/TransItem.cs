@@ -87,9 +87,7 @@ namespace MilServer
                     imageStream.Position = 0;
                     using (var source = Image.FromStream(imageStream, false, false))
                     {
-                        int w = source.Width;
-                        int h = source.Height;
-                        System.Windows.Size size = PictureHelper.GetResize(w, h, ThumbnailSize, ThumbnailSize);
+                        System.Windows.Size size = PictureHelper.GetResize(source.Width, source.Height, ThumbnailSize, ThumbnailSize);
 
                         thumbnailStream = new MemoryStream();
                         using (var target = source.GetThumbnailImage((int)size.Width, (int)size.Height, null, IntPtr.Zero))
