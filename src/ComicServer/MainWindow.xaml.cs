@@ -233,7 +233,7 @@ namespace MilServer
                     }
                     catch (SocketException socketException)
                     {
-                        if (socketException.ErrorCode != 10004)
+                        if (socketException.SocketErrorCode != SocketError.Interrupted)
                         {
                             ShowMessage(socketException.Message);
                         }
