@@ -286,9 +286,9 @@ namespace MilServer
             }));
         }
 
-        private void UpdateItems(string[] filename)
+        private void UpdateItems(string[] filenames)
         {
-            foreach (var f in filename)
+            foreach (var f in filenames)
             {
                 var file = new FileInfo(f);
                 if (file.Exists)
@@ -299,7 +299,7 @@ namespace MilServer
                         continue;
                     }
                     var item = FileContents.Parse(f);
-                    if (ContainsZip(item))
+                    if (IsNotListed(item))
                     {
                         item.Update();
                         Items.Add(item);
@@ -325,7 +325,7 @@ namespace MilServer
             Items.Clear();
             OnPropertyChanged("Items");
         }
-        private bool ContainsZip(FileContents c)
+        private bool IsNotListed(FileContents c)
         {
             var items = Items.Where(lc => lc.Filename.ToLower() == c.Filename.ToLower());
             if (items != null && items.Count() >= 1)
